@@ -39,7 +39,8 @@ namespace UpdateServer
                     }
                     catch
                     {
-                        context.Response.Abort();
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
                     }
                 }
             });
