@@ -56,7 +56,7 @@ namespace AutoUpdate_Net472.Tests
             UpdateInfo asked = null;
 
             Assert.False(await CheckAndUpdateAsync("TestApp", "1.1.0", info => throw new Exception()));
-            Assert.False(await CheckAndUpdateAsync("TestApp", "1.0.0", info => (asked = info) == null));
+            Assert.False(await CheckAndUpdateAsync("TestApp", "1.0.0", info => { asked = info; return false; }));
             Assert.Equal("1.1.0", asked.version);
             Assert.Equal("notes", asked.releaseNotes);
             Assert.Equal("3c98512128be7913714607df6a5f95a8e7056ce3960c573394bfd0f08de2a0eb", asked.checksum);
